@@ -1,0 +1,371 @@
+using Microsoft.Data.Sqlite;
+using CyveRel.Core;
+
+namespace CyveRel.Data;
+
+/// <summary>
+/// SQLite-справочник шпионов/угроз (IOC). Индикаторы нормализуются к нижнему регистру — проверка
+/// регистр-независима.
+/// </summary>
+public sealed class SignatureStore : ISignatureStore
+{
+    private string _connectionString;
+
+    public SignatureStore(string connectionString)
+    {
+        _connectionString = connectionString;
+    }
+
+    /// <summary>
+    /// Each call opens its own connection, and the caller owns it and must dispose it. No
+    /// connection is kept between calls.
+    /// </summary>
+    private SqliteConnection Open()
+    {
+        SqliteConnection sqliteConnection = new SqliteConnection(_connectionString);
+        sqliteConnection.Open();
+        return sqliteConnection;
+    }
+
+    public async Task InitializeAsync(CancellationToken ct)
+    {
+        SqliteConnection conn = Open();
+        try
+        {
+            SqliteCommand cmd = conn.CreateCommand();
+            try
+            {
+                // The script creates the schema for the whole application, not only the signature
+                // tables. Every statement uses IF NOT EXISTS, so running it on each start leaves
+                // existing data untouched. WAL mode is stored in the database file, so it stays on
+                // for later connections.
+                cmd.CommandText = "PRAGMA journal_mode=WAL;\n\nCREATE TABLE IF NOT EXISTS snapshots (\n  id        INTEGER PRIMARY KEY,\n  taken_at  TEXT NOT NULL,\n  trigger   TEXT NOT NULL\n);\n\nCREATE TABLE IF NOT EXISTS artifacts (\n  id               INTEGER PRIMARY KEY,\n  snapshot_id      INTEGER NOT NULL REFERENCES snapshots(id),\n  stable_id        TEXT NOT NULL,\n  category         TEXT NOT NULL,\n  name             TEXT NOT NULL,\n  location         TEXT NOT NULL,\n  target_path      TEXT,\n  command_line     TEXT,\n  publisher        TEXT,\n  signed           INTEGER,\n  signature_status TEXT,\n  sha256           TEXT,\n  file_exists      INTEGER,\n  enabled          INTEGER,\n  scope            TEXT,\n  verdict          TEXT,\n  prevalence       TEXT,\n  UNIQUE(snapshot_id, stable_id)\n);\nCREATE INDEX IF NOT EXISTS ix_artifacts_stable ON artifacts(stable_id);\n\nCREATE TABLE IF NOT EXISTS changes (\n  id           INTEGER PRIMARY KEY,\n  detected_at  TEXT NOT NULL,\n  stable_id    TEXT NOT NULL,\n  category     TEXT NOT NULL,\n  name         TEXT NOT NULL,\n  change_type  TEXT NOT NULL,\n  field        TEXT,\n  old_value    TEXT,\n  new_value    TEXT,\n  acknowledged INTEGER DEFAULT 0\n);\nCREATE INDEX IF NOT EXISTS ix_changes_time ON changes(detected_at);\n\nCREATE TABLE IF NOT EXISTS reputation_cache (\n  sha256        TEXT PRIMARY KEY,\n  verdict       TEXT NOT NULL,\n  confidence    REAL,\n  source        TEXT,\n  prevalence    TEXT,\n  vt_positives  INTEGER,\n  vt_total      INTEGER,\n  explanation_id TEXT,\n  cached_at     TEXT NOT NULL,\n  ttl_seconds   INTEGER NOT NULL\n);\n\nCREATE TABLE IF NOT EXISTS findings (\n  id           INTEGER PRIMARY KEY,\n  snapshot_id  INTEGER NOT NULL REFERENCES snapshots(id),\n  stable_id    TEXT NOT NULL,\n  risk_level   TEXT NOT NULL,\n  reason_codes TEXT NOT NULL,\n  score        INTEGER,\n  explanation  TEXT,\n  status       TEXT DEFAULT 'open'\n);\nCREATE INDEX IF NOT EXISTS ix_findings_snapshot ON findings(snapshot_id);\n\nCREATE TABLE IF NOT EXISTS actions_log (\n  id               INTEGER PRIMARY KEY,\n  stable_id        TEXT,\n  action           TEXT NOT NULL,\n  restore_point_id TEXT,\n  backup_blob      TEXT,\n  performed_at     TEXT NOT NULL,\n  result           TEXT\n);\n\nCREATE TABLE IF NOT EXISTS settings ( key TEXT PRIMARY KEY, value TEXT );\n\n-- Справочник шпионов/угроз (IOC), пополняемый из внешних фидов.\nCREATE TABLE IF NOT EXISTS signatures (\n  indicator TEXT NOT NULL,\n  ind_type  TEXT NOT NULL,   -- sha256 | md5 | sha1 | domain | ip\n  family    TEXT,\n  source    TEXT NOT NULL,\n  added_at  TEXT NOT NULL,\n  PRIMARY KEY (indicator, ind_type)\n);\nCREATE INDEX IF NOT EXISTS ix_signatures_type ON signatures(ind_type);\n\nCREATE TABLE IF NOT EXISTS signature_meta ( key TEXT PRIMARY KEY, value TEXT );";
+                await cmd.ExecuteNonQueryAsync(ct);
+            }
+            finally
+            {
+                if (cmd != null)
+                {
+                    await cmd.DisposeAsync();
+                }
+            }
+        }
+        finally
+        {
+            if (conn != null)
+            {
+                await conn.DisposeAsync();
+            }
+        }
+    }
+
+    public async Task<int> UpsertAsync(IReadOnlyList<Signature> signatures, string source, CancellationToken ct)
+    {
+        // An empty batch returns before any connection or transaction is opened.
+        if (signatures.Count == 0)
+        {
+            return 0;
+        }
+        SqliteConnection conn = Open();
+        try
+        {
+            SqliteTransaction tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct);
+            try
+            {
+                SqliteCommand cmd = conn.CreateCommand();
+                try
+                {
+                    // The command must be bound to the transaction explicitly.
+                    // Microsoft.Data.Sqlite does not attach it automatically while a transaction
+                    // is open on the connection.
+                    cmd.Transaction = tx;
+                    cmd.CommandText = "INSERT INTO signatures (indicator, ind_type, family, source, added_at)\nVALUES ($ind,$type,$fam,$src,$at)\nON CONFLICT(indicator, ind_type) DO UPDATE SET family=excluded.family, source=excluded.source, added_at=excluded.added_at;";
+                    SqliteParameterCollection parameters = cmd.Parameters;
+                    // The parameters are created once with placeholder values and only reassigned
+                    // per row, so the same command text is reused for every signature in the
+                    // batch.
+                    foreach (string name in new string[] { "$ind", "$type", "$fam", "$src", "$at" })
+                    {
+                        parameters.AddWithValue(name, DBNull.Value);
+                    }
+                    // One timestamp is shared by the whole batch. The round-trip "o" format has
+                    // fixed-width fields from year down to fractions of a second, so ExportAsync
+                    // can compare these strings as text and get chronological order.
+                    string addedAt = DateTime.UtcNow.ToString("o");
+                    int affected = 0;
+                    foreach (Signature signature in signatures)
+                    {
+                        // Indicators are stored in lower case, and LookupAsync and RemoveAsync
+                        // lower-case their input too, so matching ignores case. ind_type is stored
+                        // as given, so callers must pass the type in exactly the same form every
+                        // time.
+                        parameters["$ind"].Value = signature.Indicator.ToLowerInvariant();
+                        parameters["$type"].Value = signature.IndType;
+                        // A null family is stored as SQL NULL. On read it comes back as null
+                        // through the IsDBNull checks.
+                        parameters["$fam"].Value = (object)signature.Family ?? DBNull.Value;
+                        parameters["$src"].Value = source;
+                        parameters["$at"].Value = addedAt;
+                        // SQLite reports one changed row for a fresh insert and one for an update
+                        // on conflict. The total is therefore the number of rows written, not the
+                        // number of new indicators. A duplicate inside the same batch is written
+                        // twice and counted twice, and the last copy wins.
+                        affected += await cmd.ExecuteNonQueryAsync(ct);
+                    }
+                    // Nothing is visible to other connections until this commit. If a row fails or
+                    // the token is cancelled first, the transaction is disposed without a commit
+                    // and the whole batch is rolled back.
+                    await tx.CommitAsync(ct);
+                    return affected;
+                }
+                finally
+                {
+                    if (cmd != null)
+                    {
+                        await cmd.DisposeAsync();
+                    }
+                }
+            }
+            finally
+            {
+                if (tx != null)
+                {
+                    await tx.DisposeAsync();
+                }
+            }
+        }
+        finally
+        {
+            if (conn != null)
+            {
+                await conn.DisposeAsync();
+            }
+        }
+    }
+
+    public async Task<Signature> LookupAsync(string indicator, string indType, CancellationToken ct)
+    {
+        SqliteConnection conn = Open();
+        try
+        {
+            SqliteCommand cmd = conn.CreateCommand();
+            try
+            {
+                cmd.CommandText = "SELECT indicator, ind_type, family, source, added_at FROM signatures WHERE indicator=$ind AND ind_type=$type LIMIT 1;";
+                // The input is lowered here to match the lower-case values written by UpsertAsync.
+                cmd.Parameters.AddWithValue("$ind", indicator.ToLowerInvariant());
+                cmd.Parameters.AddWithValue("$type", indType);
+                SqliteDataReader r = await cmd.ExecuteReaderAsync(ct);
+                try
+                {
+                    // A missing pair of indicator and type yields null rather than an exception.
+                    if (!await r.ReadAsync(ct))
+                    {
+                        return null;
+                    }
+                    // The returned indicator is the stored lower-case form, not the caller's
+                    // original spelling.
+                    return new Signature(r.GetString(0), r.GetString(1), r.IsDBNull(2) ? null : r.GetString(2), r.GetString(3), r.GetString(4));
+                }
+                finally
+                {
+                    if (r != null)
+                    {
+                        await r.DisposeAsync();
+                    }
+                }
+            }
+            finally
+            {
+                if (cmd != null)
+                {
+                    await cmd.DisposeAsync();
+                }
+            }
+        }
+        finally
+        {
+            if (conn != null)
+            {
+                await conn.DisposeAsync();
+            }
+        }
+    }
+
+    public async Task RemoveAsync(string indicator, string indType, CancellationToken ct)
+    {
+        SqliteConnection conn = Open();
+        try
+        {
+            SqliteCommand cmd = conn.CreateCommand();
+            try
+            {
+                cmd.CommandText = "DELETE FROM signatures WHERE indicator=$ind AND ind_type=$type;";
+                // Removing a pair that does not exist is not an error; it simply deletes nothing.
+                cmd.Parameters.AddWithValue("$ind", indicator.ToLowerInvariant());
+                cmd.Parameters.AddWithValue("$type", indType);
+                await cmd.ExecuteNonQueryAsync(ct);
+            }
+            finally
+            {
+                if (cmd != null)
+                {
+                    await cmd.DisposeAsync();
+                }
+            }
+        }
+        finally
+        {
+            if (conn != null)
+            {
+                await conn.DisposeAsync();
+            }
+        }
+    }
+
+    public async Task<IReadOnlyList<Signature>> ExportAsync(string sinceIso, int limit, CancellationToken ct)
+    {
+        SqliteConnection conn = Open();
+        try
+        {
+            SqliteCommand cmd = conn.CreateCommand();
+            try
+            {
+                // A null $since exports every row. Otherwise the comparison is strict, so a caller
+                // that passes the last added_at it received will not get that row again. Rows come
+                // back oldest first.
+                cmd.CommandText = "SELECT indicator, ind_type, family, source, added_at FROM signatures\nWHERE ($since IS NULL OR added_at > $since)\nORDER BY added_at LIMIT $lim;";
+                cmd.Parameters.AddWithValue("$since", (object)sinceIso ?? DBNull.Value);
+                // SQLite treats a negative LIMIT as no limit, and a limit of zero returns an empty
+                // list.
+                cmd.Parameters.AddWithValue("$lim", limit);
+                List<Signature> list = new List<Signature>();
+                SqliteDataReader r = await cmd.ExecuteReaderAsync(ct);
+                try
+                {
+                    while (await r.ReadAsync(ct))
+                    {
+                        list.Add(new Signature(r.GetString(0), r.GetString(1), r.IsDBNull(2) ? null : r.GetString(2), r.GetString(3), r.GetString(4)));
+                    }
+                    return list;
+                }
+                finally
+                {
+                    if (r != null)
+                    {
+                        await r.DisposeAsync();
+                    }
+                }
+            }
+            finally
+            {
+                if (cmd != null)
+                {
+                    await cmd.DisposeAsync();
+                }
+            }
+        }
+        finally
+        {
+            if (conn != null)
+            {
+                await conn.DisposeAsync();
+            }
+        }
+    }
+
+    public async Task<int> CountAsync(CancellationToken ct)
+    {
+        SqliteConnection conn = Open();
+        try
+        {
+            SqliteCommand cmd = conn.CreateCommand();
+            try
+            {
+                cmd.CommandText = "SELECT COUNT(*) FROM signatures;";
+                object obj = await cmd.ExecuteScalarAsync(ct);
+                // COUNT(*) comes back as a 64-bit integer, so it is converted to int for the
+                // return value.
+                return Convert.ToInt32(obj);
+            }
+            finally
+            {
+                if (cmd != null)
+                {
+                    await cmd.DisposeAsync();
+                }
+            }
+        }
+        finally
+        {
+            if (conn != null)
+            {
+                await conn.DisposeAsync();
+            }
+        }
+    }
+
+    public async Task<string> GetMetaAsync(string key, CancellationToken ct)
+    {
+        SqliteConnection conn = Open();
+        try
+        {
+            SqliteCommand cmd = conn.CreateCommand();
+            try
+            {
+                cmd.CommandText = "SELECT value FROM signature_meta WHERE key=$k;";
+                cmd.Parameters.AddWithValue("$k", key);
+                // ExecuteScalar returns null when the key is absent. A key stored with a NULL
+                // value returns DBNull instead, which is not null here, so it converts to a string
+                // rather than to null.
+                object obj = await cmd.ExecuteScalarAsync(ct);
+                return (obj == null) ? null : obj.ToString();
+            }
+            finally
+            {
+                if (cmd != null)
+                {
+                    await cmd.DisposeAsync();
+                }
+            }
+        }
+        finally
+        {
+            if (conn != null)
+            {
+                await conn.DisposeAsync();
+            }
+        }
+    }
+
+    public async Task SetMetaAsync(string key, string value, CancellationToken ct)
+    {
+        SqliteConnection conn = Open();
+        try
+        {
+            SqliteCommand cmd = conn.CreateCommand();
+            try
+            {
+                // Setting an existing key replaces its value, so each key holds at most one value.
+                cmd.CommandText = "INSERT INTO signature_meta(key,value) VALUES($k,$v) ON CONFLICT(key) DO UPDATE SET value=excluded.value;";
+                cmd.Parameters.AddWithValue("$k", key);
+                cmd.Parameters.AddWithValue("$v", value);
+                await cmd.ExecuteNonQueryAsync(ct);
+            }
+            finally
+            {
+                if (cmd != null)
+                {
+                    await cmd.DisposeAsync();
+                }
+            }
+        }
+        finally
+        {
+            if (conn != null)
+            {
+                await conn.DisposeAsync();
+            }
+        }
+    }
+}

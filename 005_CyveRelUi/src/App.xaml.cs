@@ -1,0 +1,97 @@
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using System.Net.Http;
+using CyveRel.Core;
+using CyveRel.Data;
+using CyveRel.Reputation;
+using CyveRel.Windows;
+using CyveRel.Windows.Collectors;
+
+namespace CyveRel.Ui;
+
+/// <summary>Точка входа: WPF-приложение и свой DI-контейнер.</summary>
+public partial class App : System.Windows.Application
+{
+    /// <summary>
+    /// Assigned in OnStartup before MainWindow is created. MainWindow field initializers read it,
+    /// so any window built earlier would fail.
+    /// </summary>
+    public static IServiceProvider Services { get; private set; } = default!;
+
+    protected override void OnStartup(System.Windows.StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        // This must run before new MainWindow(), because the window resolves Scanner and
+        // IRemediator while it is being constructed.
+        Services = BuildServices();
+
+        var window = new MainWindow();
+        window.Show();
+    }
+
+    private static IServiceProvider BuildServices()
+    {
+        var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyveRel");
+        // The folder must exist before the SQLite file inside it is opened. The call does nothing
+        // if the folder is already there.
+        Directory.CreateDirectory(appData);
+        string conn = "Data Source=" + Path.Combine(appData, "cyverel.db");
+
+        var services = new ServiceCollection();
+        services.AddLogging();
+
+        // Коллекторы (Run-ключи, Winlogon, службы, задания, состояние защиты, IFEO, WMI, расширения браузеров, сеть).
+        services.AddSingleton<IArtifactCollector, RunKeysCollector>();
+        services.AddSingleton<IArtifactCollector, WinlogonCollector>();
+        services.AddSingleton<IArtifactCollector, ServicesDriversCollector>();
+        services.AddSingleton<IArtifactCollector, ScheduledTasksCollector>();
+        services.AddSingleton<IArtifactCollector, SecurityStateCollector>();
+        services.AddSingleton<IArtifactCollector, ImageHijacksCollector>();
+        services.AddSingleton<IArtifactCollector, WmiPersistenceCollector>();
+        services.AddSingleton<IArtifactCollector, BrowserExtensionsCollector>();
+        services.AddSingleton<IArtifactCollector, NetworkCollector>();
+
+        // Стелс-механизмы.
+        services.AddSingleton<IArtifactCollector, ActiveSetupCollector>();
+        services.AddSingleton<IArtifactCollector, ShellExtensionsCollector>();
+        services.AddSingleton<IArtifactCollector, WinsockLspCollector>();
+        // Хранилище.
+        services.AddSingleton<ISnapshotStore>(_ => new SnapshotStore(conn));
+        services.AddSingleton<ISignatureStore>(_ => new SignatureStore(conn));
+
+        // Справочник угроз (обновление через фиды).
+        // Сетевой стек: один HttpClient на всё приложение.
+        services.AddSingleton(new HttpClient { Timeout = TimeSpan.FromSeconds(120) });
+        services.AddSingleton(new FeedOptions());
+        services.AddSingleton<IThreatFeed, HostsListFeed>();
+        services.AddSingleton<IThreatFeed, ThreatFoxFeed>();
+        services.AddSingleton<SignatureUpdater>();
+
+        // Справка по файлам через VirusTotal.
+        services.AddSingleton<VtOptions>(new VtOptions());
+        services.AddSingleton<IVirusTotalClient, VirusTotalClient>();
+
+        // Репутация: локальная, по сигнатурам и облачная.
+        services.AddSingleton<LocalReputationClient>();
+        services.AddSingleton<SignatureReputationClient>();
+        services.AddSingleton(new ReputationOptions { Enabled = true, BaseUrl = "https://reputation.example/v1" });
+        services.AddSingleton<RemoteReputationClient>();
+        // IReputationClient resolves to the same singleton as RemoteReputationClient, not to a
+        // second instance.
+        services.AddSingleton<IReputationClient>(sp => sp.GetRequiredService<RemoteReputationClient>());
+
+        // Ядро.
+        services.AddSingleton<RiskEngine>();
+        services.AddSingleton<DiffEngine>();
+        services.AddSingleton<IExplainer, TemplateExplainer>();
+        // Мера устранения — отключение автозапуска.
+        services.AddSingleton<IRemediator, CyveRel.Windows.Remediator>();
+        services.AddSingleton<Scanner>();
+
+        // Singletons registered by type are created lazily, on first resolve, not here.
+        return services.BuildServiceProvider();
+    }
+}
