@@ -87,7 +87,7 @@ public interface ISnapshotStore
     /// The returned action id is the key for GetActionBackupAsync and RestoreAsync.
     /// </summary>
     Task<long> LogActionAsync(string stableId, string action, string restorePointId, string backupBlob, string result, CancellationToken ct);
-    Task<(string, string, string)?> GetActionBackupAsync(long actionId, CancellationToken ct);
+    Task<(string StableId, string Action, string Backup)?> GetActionBackupAsync(long actionId, CancellationToken ct);
     Task<IReadOnlyList<ActionRecord>> ListActionsAsync(CancellationToken ct);
 }
 

@@ -8,7 +8,7 @@ namespace CyveRel.Core;
 /// </summary>
 public static class StableId
 {
-    public static string Compute(string category, string location, string name, string target)
+    public static string Compute(string category, string location, string name, string? target = null)
     {
         // The key is lowercased, so entries differing only in letter case share one id.
         var key = $"{category}|{location}|{name}|{PathResolver.Normalize(target)}".ToLowerInvariant();

@@ -325,7 +325,7 @@ public sealed class SnapshotStore : ISnapshotStore
         return (long)(await cmd.ExecuteScalarAsync(ct))!;
     }
 
-    public async Task<(string StableId, string Action, string BackupJson)?> GetActionBackupAsync(long actionId, CancellationToken ct)
+    public async Task<(string StableId, string Action, string Backup)?> GetActionBackupAsync(long actionId, CancellationToken ct)
     {
         await using var conn = Open();
         await using var cmd = conn.CreateCommand();

@@ -18,10 +18,18 @@ public sealed class FindingRow
     public string Sha256 { get; init; }
     public string Location { get; init; }
     public required Brush RiskColor { get; init; }
+    /// <summary>
+    /// The finding's risk zone as the "Зона" column shows it.
+    /// </summary>
+    public required string Zone { get; init; }
+    /// <summary>
+    /// The finding's score, shown in the "Риск" column.
+    /// </summary>
+    public int Score { get; init; }
 
     /// <summary>
-    /// Missing publisher shows as an em dash. RiskColor maps HighPotential to OrangeRed, Suspicious
-    /// to Gold, and any other level to MediumSeaGreen.
+    /// Missing publisher shows as an em dash. RiskColor maps Red to OrangeRed, Yellow to Gold, and
+    /// any other level to MediumSeaGreen.
     /// </summary>
     public static FindingRow From(Artifact a, Finding f) => new()
     {
@@ -35,9 +43,16 @@ public sealed class FindingRow
         Location = a.Location,
         RiskColor = f.Risk switch
         {
-            RiskLevel.HighPotential => Brushes.OrangeRed,
-            RiskLevel.Suspicious => Brushes.Gold,
+            RiskLevel.Red => Brushes.OrangeRed,
+            RiskLevel.Yellow => Brushes.Gold,
             _ => Brushes.MediumSeaGreen
-        }
+        },
+        Zone = f.Risk switch
+        {
+            RiskLevel.Red => "красная",
+            RiskLevel.Yellow => "жёлтая",
+            _ => "зелёная"
+        },
+        Score = f.Score
     };
 }

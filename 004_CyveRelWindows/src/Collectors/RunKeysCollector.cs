@@ -60,15 +60,13 @@ public sealed class RunKeysCollector : IArtifactCollector
                     Publisher = sig.Publisher,
                     Signed = sig.IsSigned,
                     SignatureStatus = sig.Status,
+                    Sha256 = await Hashing.Sha256FileAsync(exe, ct),
+                    // Registry values have no disabled flag of their own here, so every entry is
+                    // reported as enabled.
+                    FileExists = exe is not null && File.Exists(exe),
+                    Enabled = true,
+                    Scope = scope,
                 };
-
-                var sha = await Hashing.Sha256FileAsync(exe, ct);
-                artifact.Sha256 = sha;
-                // Registry values have no disabled flag of their own here, so every entry is
-                // reported as enabled.
-                artifact.FileExists = exe is not null && File.Exists(exe);
-                artifact.Enabled = true;
-                artifact.Scope = scope;
 
                 yield return artifact;
             }
@@ -108,13 +106,11 @@ public sealed class RunKeysCollector : IArtifactCollector
                     Publisher = sig.Publisher,
                     Signed = sig.IsSigned,
                     SignatureStatus = sig.Status,
+                    Sha256 = await Hashing.Sha256FileAsync(exe, ct),
+                    // Startup-folder entries set no Enabled value, so they keep the Artifact default.
+                    FileExists = File.Exists(exe),
+                    Scope = scope,
                 };
-
-                var sha = await Hashing.Sha256FileAsync(exe, ct);
-                artifact.Sha256 = sha;
-                // Startup-folder entries set no Enabled value, so they keep the Artifact default.
-                artifact.FileExists = File.Exists(exe);
-                artifact.Scope = scope;
 
                 yield return artifact;
             }

@@ -72,13 +72,11 @@ public sealed class ScheduledTasksCollector : IArtifactCollector
                 Publisher = sig.Publisher ?? author,
                 Signed = sig.IsSigned,
                 SignatureStatus = sig.Status,
+                Sha256 = await Hashing.Sha256FileAsync(exe, ct),
+                FileExists = exe is not null && File.Exists(exe),
+                Enabled = enabled,
+                Scope = "machine",
             };
-
-            var sha = await Hashing.Sha256FileAsync(exe, ct);
-            artifact.Sha256 = sha;
-            artifact.FileExists = exe is not null && File.Exists(exe);
-            artifact.Enabled = enabled;
-            artifact.Scope = "machine";
 
             yield return artifact;
         }
