@@ -31,6 +31,16 @@ public sealed class Stub : IAsyncDisposable
         return new Stub(app, dataDir);
     }
 
+    /// <summary>A loopback address where nothing listens, for a server that cannot be reached.</summary>
+    public static string ClosedUrl()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return $"http://127.0.0.1:{port}";
+    }
+
     public void AddLine(string dataFile, string line) =>
         File.AppendAllText(Path.Combine(DataDir, dataFile), line + "\n");
 
