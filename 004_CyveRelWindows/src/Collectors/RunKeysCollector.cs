@@ -15,14 +15,15 @@ public sealed class RunKeysCollector : IArtifactCollector
     public string Category => "Run";
 
     /// <summary>
-    /// The 32-bit view is read only for the machine Run key, so values that a 64-bit read would not
-    /// show there are still listed; per-user keys are read through the 64-bit view alone.
+    /// The machine Run key is read a second time at its WOW6432Node path, where 64-bit Windows keeps
+    /// the 32-bit view's values, so values that a plain 64-bit read would not show are still listed
+    /// under the key that really holds them; per-user keys are read through the 64-bit view alone.
     /// </summary>
     private static readonly (RegistryHive Hive, RegistryView View, string Path, string Scope)[] Keys =
     {
         (RegistryHive.LocalMachine, RegistryView.Registry64, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "machine"),
         (RegistryHive.LocalMachine, RegistryView.Registry64, @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", "machine"),
-        (RegistryHive.LocalMachine, RegistryView.Registry32, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "machine"),
+        (RegistryHive.LocalMachine, RegistryView.Registry64, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Run", "machine"),
         (RegistryHive.CurrentUser,  RegistryView.Registry64, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", "user"),
         (RegistryHive.CurrentUser,  RegistryView.Registry64, @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", "user"),
     };
