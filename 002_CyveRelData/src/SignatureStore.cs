@@ -88,10 +88,12 @@ public sealed class SignatureStore : ISignatureStore
                     {
                         parameters.AddWithValue(name, DBNull.Value);
                     }
-                    // One timestamp is shared by the whole batch. The round-trip "o" format has
-                    // fixed-width fields from year down to fractions of a second, so ExportAsync
-                    // can compare these strings as text and get chronological order.
-                    string addedAt = DateTime.UtcNow.ToString("o");
+                    // Each row of the batch gets its own timestamp, one tick after the row before,
+                    // so a caller paging ExportAsync by the last added_at never skips the rest of a
+                    // batch. The round-trip "o" format has fixed-width fields from year down to
+                    // ticks, so ExportAsync can compare these strings as text and get
+                    // chronological order.
+                    DateTime addedAt = DateTime.UtcNow;
                     int affected = 0;
                     foreach (Signature signature in signatures)
                     {
@@ -105,7 +107,8 @@ public sealed class SignatureStore : ISignatureStore
                         // through the IsDBNull checks.
                         parameters["$fam"].Value = (object)signature.Family ?? DBNull.Value;
                         parameters["$src"].Value = source;
-                        parameters["$at"].Value = addedAt;
+                        parameters["$at"].Value = addedAt.ToString("o");
+                        addedAt = addedAt.AddTicks(1);
                         // SQLite reports one changed row for a fresh insert and one for an update
                         // on conflict. The total is therefore the number of rows written, not the
                         // number of new indicators. A duplicate inside the same batch is written

@@ -106,5 +106,11 @@ public class RulesTests
         var newer = Assert.Single(await store.ExportAsync(first.AddedAt, 10, CancellationToken.None));
         Assert.Equal("bad.example", newer.Indicator);
         Assert.Equal(2, await store.CountAsync(CancellationToken.None));
+
+        // A batch larger than a page is still exported whole, one page after the other.
+        await store.UpsertAsync([new Signature("c.example", "domain", null, "x", ""),
+            new Signature("d.example", "domain", null, "x", "")], "hosts", CancellationToken.None);
+        var page = Assert.Single(await store.ExportAsync(newer.AddedAt, 1, CancellationToken.None));
+        Assert.Equal("d.example", Assert.Single(await store.ExportAsync(page.AddedAt, 1, CancellationToken.None)).Indicator);
     }
 }
