@@ -31,9 +31,9 @@ public partial class MainWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// This is called fire-and-forget from the constructor. Every exception is swallowed, so a
-    /// failed update never escapes as an unobserved fault. A missing or unparsable last_update
-    /// value lets the update run.
+    /// This is called fire-and-forget from the constructor. Every exception is caught and shown in
+    /// the status line, so a failed update never escapes as an unobserved fault. A missing or
+    /// unparsable last_update value lets the update run.
     /// </summary>
     private async Task AutoUpdateOnLaunchAsync()
     {
@@ -54,9 +54,10 @@ public partial class MainWindow : System.Windows.Window
             int count = await Task.Run(() => _updater.UpdateAsync());
             SummaryText.Text = $"Справочник обновлён ({count} записей). Нажмите «Сканировать систему».";
         }
-        catch
+        catch (Exception ex)
         {
             /* офлайн — окно работает дальше */
+            SummaryText.Text = "Справочник не обновлён: " + ex.Message;
         }
     }
 
@@ -151,10 +152,19 @@ public partial class MainWindow : System.Windows.Window
         // FilterIndex is 1-based, so 2 is the JSON entry in Filter.
         bool json = dialog.FilterIndex == 2;
         string content = json ? exporter.BuildJson(_lastSummary, reportMeta) : exporter.BuildHtml(_lastSummary, reportMeta);
-        File.WriteAllText(dialog.FileName, content);
-        // When HTML is chosen, a JSON file with the same base name is also written next to it. Any
-        // existing file with that name is overwritten.
-        if (!json) File.WriteAllText(Path.ChangeExtension(dialog.FileName, ".json"), exporter.BuildJson(_lastSummary, reportMeta));
+        try
+        {
+            File.WriteAllText(dialog.FileName, content);
+            // When HTML is chosen, a JSON file with the same base name is also written next to it.
+            // Any existing file with that name is overwritten.
+            if (!json) File.WriteAllText(Path.ChangeExtension(dialog.FileName, ".json"), exporter.BuildJson(_lastSummary, reportMeta));
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show("Не удалось сохранить отчёт:\n" + ex.Message, "CyveRel",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            return;
+        }
 
         System.Windows.MessageBox.Show("Отчёт сохранён:\n" + dialog.FileName, "CyveRel",
             System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
