@@ -158,8 +158,12 @@ public sealed class Remediator : IRemediator
     {
         var psi = new ProcessStartInfo("schtasks.exe", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         using var p = Process.Start(psi) ?? throw new InvalidOperationException("schtasks не запустился");
-        // The wait is capped at 15 seconds.
-        p.WaitForExit(15000);
+        // The wait is capped at 15 seconds; a schtasks still running then is stopped and reported.
+        if (!p.WaitForExit(15000))
+        {
+            p.Kill();
+            throw new InvalidOperationException("schtasks не завершился за 15 секунд");
+        }
         if (p.ExitCode != 0) throw new InvalidOperationException($"schtasks вернул {p.ExitCode}: {p.StandardError.ReadToEnd().Trim()}");
     }
 

@@ -37,8 +37,10 @@ public sealed class SelfUpdater : ISelfUpdater
             return false;
         }
 
+        // The staging folder lies in the running account's own profile, where no other
+        // unprivileged user can add files between the unzip and the copy.
         var workDir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "CyveRel", "update");
         Directory.CreateDirectory(workDir);
         var zip = Path.Combine(workDir, "package.zip");

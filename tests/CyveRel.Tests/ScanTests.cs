@@ -7,6 +7,7 @@ using CyveRel.Windows.Collectors;
 namespace CyveRel.Tests;
 
 /// <summary>Job 1: a scan as App joins it, over the collectors that run on Linux.</summary>
+[Collection("LocalApplicationData")]
 public class ScanTests
 {
     private static void AddExtension(string userData, string id, string name, params string[] permissions)

@@ -5,6 +5,8 @@ using CyveRel.Windows;
 namespace CyveRel.Tests;
 
 /// <summary>Job 8: the version check and the self-update up to its unzip (the apply script is Windows-only).</summary>
+// ScanTests moves LocalApplicationData through XDG_DATA_HOME, so the two never run at once.
+[Collection("LocalApplicationData")]
 public class UpdateTests
 {
     [Fact]
@@ -17,7 +19,7 @@ public class UpdateTests
         Assert.Equal("0.2.0", latest?.Version);
 
         var updater = new SelfUpdater(http, NullLogger<SelfUpdater>.Instance);
-        var unpacked = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+        var unpacked = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "CyveRel", "update", "new");
         if (Directory.Exists(unpacked)) Directory.Delete(unpacked, recursive: true);
 

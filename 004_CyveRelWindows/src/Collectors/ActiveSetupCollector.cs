@@ -17,13 +17,14 @@ public sealed class ActiveSetupCollector : IArtifactCollector
     public string Category => "ActiveSetup";
 
     /// <summary>
-    /// Both registry views are read because 32-bit components are registered under the WOW6432Node
-    /// mirror, and the 64-bit view alone would miss them.
+    /// The key is read a second time at its WOW6432Node path, where 64-bit Windows registers 32-bit
+    /// components, so those are listed under the key that really holds them and apart from a
+    /// 64-bit component with the same StubPath.
     /// </summary>
     private static readonly (RegistryView View, string Path)[] Keys =
     {
         (RegistryView.Registry64, @"SOFTWARE\Microsoft\Active Setup\Installed Components"),
-        (RegistryView.Registry32, @"SOFTWARE\Microsoft\Active Setup\Installed Components"),
+        (RegistryView.Registry64, @"SOFTWARE\WOW6432Node\Microsoft\Active Setup\Installed Components"),
     };
 
     public async IAsyncEnumerable<Artifact> CollectAsync([EnumeratorCancellation] CancellationToken ct)

@@ -87,17 +87,18 @@ public sealed class BrowserExtensionsCollector : IArtifactCollector
         catch { return Array.Empty<string>(); }
     }
 
-    // Версия — это каталог; берём самый «свежий» (лексикографически старший) manifest.json.
+    // Версия — это каталог; берём самый «свежий» (старший по номеру версии) manifest.json.
     private static string? FindManifest(string extDir)
     {
         try
         {
-            // Version folders are sorted as plain strings, so "10.0" sorts below "9.0" and is not
-            // picked as the newest.
+            // Each part of the folder name is padded with zeros before the plain string sort, so
+            // "10.0" sorts above "9.0" and is picked as the newest.
             return Directory.EnumerateDirectories(extDir)
                 .Select(v => Path.Combine(v, "manifest.json"))
                 .Where(File.Exists)
-                .OrderByDescending(f => f)
+                .OrderByDescending(f => string.Join('.', Path.GetFileName(Path.GetDirectoryName(f))!
+                    .Split('.').Select(part => part.PadLeft(10, '0'))), StringComparer.Ordinal)
                 .FirstOrDefault();
         }
         catch { return null; }

@@ -124,8 +124,9 @@ public sealed class NetworkCollector : IArtifactCollector
             if (b[0] == 0 || b[0] >= 224) return false;
             return true;
         }
-        // IPv6 counts as public unless link-local, site-local or multicast; other families are
-        // never public.
-        return a.AddressFamily == AddressFamily.InterNetworkV6 && !a.IsIPv6LinkLocal && !a.IsIPv6SiteLocal && !a.IsIPv6Multicast;
+        // IPv6 counts as public unless link-local, site-local, unique-local (fc00::/7) or
+        // multicast; other families are never public.
+        return a.AddressFamily == AddressFamily.InterNetworkV6 && !a.IsIPv6LinkLocal && !a.IsIPv6SiteLocal
+            && !a.IsIPv6UniqueLocal && !a.IsIPv6Multicast;
     }
 }

@@ -24,9 +24,10 @@ public sealed class ScheduledTasksCollector : IArtifactCollector
         IEnumerable<string> files;
         try
         {
-            // Enumeration is lazy, so access errors met partway through the walk are raised inside
-            // the loop below rather than caught here.
-            files = Directory.EnumerateFiles(tasksPath, "*", SearchOption.AllDirectories);
+            // Enumeration is lazy; subfolders this account may not read are skipped during the walk,
+            // so the tasks in the rest are still reported.
+            files = Directory.EnumerateFiles(tasksPath, "*",
+                new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 });
         }
         catch
         {

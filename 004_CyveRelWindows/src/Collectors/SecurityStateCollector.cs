@@ -39,11 +39,14 @@ public sealed class SecurityStateCollector : IArtifactCollector
             var scope = new ManagementScope(@"\\.\root\Microsoft\Windows\Defender");
             scope.Connect();
             // FirstOrDefault stops the lazy query after the first object, which also disposes the
-            // searcher.
+            // searcher and its result collection.
             status = Query(scope, "MSFT_MpComputerStatus").FirstOrDefault();
             prefs = Query(scope, "MSFT_MpPreference").FirstOrDefault();
         }
         catch { } // Defender недоступен (сторонний AV или отключён компонент)
+        // Both objects hold native WMI resources, released once the states below are yielded.
+        using var statusObject = status;
+        using var prefsObject = prefs;
 
         if (status is not null)
         {
@@ -135,7 +138,8 @@ public sealed class SecurityStateCollector : IArtifactCollector
     private static IEnumerable<ManagementObject> Query(ManagementScope scope, string wmiClass)
     {
         using var searcher = new ManagementObjectSearcher(scope, new ObjectQuery($"SELECT * FROM {wmiClass}"));
-        foreach (ManagementObject mo in searcher.Get()) yield return mo;
+        using var results = searcher.Get();
+        foreach (ManagementObject mo in results) yield return mo;
     }
 
     /// <summary>

@@ -45,6 +45,7 @@ public sealed class WmiPersistenceCollector : IArtifactCollector
         {
             // Cancellation is checked only while yielding, never during the WMI queries.
             ct.ThrowIfCancellationRequested();
+            var exe = PathResolver.ExtractExecutable(cmd);
             yield return new Artifact
             {
                 StableId = StableId.Compute(Category, @"root\subscription", name, cmd),
@@ -52,10 +53,10 @@ public sealed class WmiPersistenceCollector : IArtifactCollector
                 Name = name,
                 Location = @"root\subscription",
                 CommandLine = cmd,
-                TargetPath = PathResolver.ExtractExecutable(cmd),
+                TargetPath = exe,
                 Signed = false,
                 SignatureStatus = "unknown",
-                FileExists = true,
+                FileExists = exe is not null && File.Exists(exe),
                 Scope = "machine"
             };
         }
@@ -64,9 +65,11 @@ public sealed class WmiPersistenceCollector : IArtifactCollector
     private static IEnumerable<ManagementBaseObject> Query(ManagementScope scope, string wmiClass)
     {
         using var searcher = new ManagementObjectSearcher(scope, new ObjectQuery($"SELECT * FROM {wmiClass}"));
-        // The searcher is disposed only once the caller finishes or abandons enumeration.
-        foreach (var o in searcher.Get())
-            yield return o;
+        // The searcher and its results are disposed only once the caller finishes or abandons
+        // enumeration; each object is disposed once the caller moves past it.
+        using var results = searcher.Get();
+        foreach (var o in results)
+            using (o) yield return o;
     }
 
     private static string Str(object? v) => v?.ToString() ?? "";
