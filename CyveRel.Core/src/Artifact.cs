@@ -1,7 +1,7 @@
 namespace CyveRel.Core;
 
 /// <summary>
-/// A collected persistence or injection artifact from the M1 inventory (RF-004).
+/// A collected persistence or injection artifact.
 /// </summary>
 public sealed record Artifact
 {
@@ -28,7 +28,7 @@ public sealed record Artifact
     public bool Enabled { get; init; } = true;
     public string Scope { get; init; } = "machine";
 
-    // Enrichment (RF-005..RF-008)
+    // Enrichment
     public string Verdict { get; set; } = "unknown";
     /// <summary>
     /// Settable, unlike the collected fields above, so enrichment can fill these after collection.

@@ -1,6 +1,6 @@
 namespace CyveRel.Core;
 
-/// <summary>Detected change between two snapshots (DATABASE.md section 1.7).</summary>
+/// <summary>Detected change between two snapshots.</summary>
 public sealed record Change
 {
     /// <summary>

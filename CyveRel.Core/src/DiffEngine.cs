@@ -6,7 +6,7 @@ namespace CyveRel.Core;
 /// </summary>
 public sealed class DiffEngine
 {
-    // Ephemeral categories never generate change alerts (RF-004).
+    // Ephemeral categories never generate change alerts.
     private static bool Volatile(string category) =>
         category is "DnsCache" or "Connection";
 

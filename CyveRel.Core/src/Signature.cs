@@ -1,6 +1,6 @@
 namespace CyveRel.Core;
 
-/// <summary>One indicator in the known-bad catalog (DATABASE.md section 1.2).</summary>
+/// <summary>One indicator in the known-bad catalog.</summary>
 public sealed record Signature(
     string Indicator,
     string IndType,
