@@ -37,30 +37,30 @@ public sealed class RiskEngine
         {
             case "ms_catalog":
             case "known_good":
-                Add(-10, "KNOWN_GOOD", ref s, codes);
+                Add(-10, ReasonCode.KnownGood, ref s, codes);
                 break;
             case "known_bad":
-                Add(10, a.Family is not null ? "KNOWN_SPYWARE" : "KNOWN_BAD", ref s, codes);
+                Add(10, a.Family is not null ? ReasonCode.KnownSpyware : ReasonCode.KnownBad, ref s, codes);
                 break;
             case "tracker":
-                Add(2, "TRACKER_DOMAIN", ref s, codes);
+                Add(2, ReasonCode.TrackerDomain, ref s, codes);
                 break;
         }
-        if (!a.Signed && !isOsSource) Add(2, "UNSIGNED", ref s, codes);
-        if (!a.Signed && string.IsNullOrEmpty(a.Publisher) && !isOsSource) Add(1, "NO_PUBLISHER", ref s, codes);
-        if (a.Category == "BrowserExtension" && a.SignatureStatus == "broad") Add(1, "BROWSER_BROAD_PERMS", ref s, codes);
+        if (!a.Signed && !isOsSource) Add(2, ReasonCode.Unsigned, ref s, codes);
+        if (!a.Signed && string.IsNullOrEmpty(a.Publisher) && !isOsSource) Add(1, ReasonCode.NoPublisher, ref s, codes);
+        if (a.Category == "BrowserExtension" && a.SignatureStatus == "broad") Add(1, ReasonCode.BrowserBroadPerms, ref s, codes);
 
         var path = (a.TargetPath ?? "").ToLowerInvariant();
         // Path is lowercased first so the temp folder check ignores case; a null path matches
         // nothing.
-        if (path.Contains(@"\temp\") || path.Contains(@"\appdata\local\temp")) Add(3, "TEMP_PATH", ref s, codes);
-        if (a.TargetPath is not null && !a.FileExists) Add(1, "FILE_MISSING", ref s, codes);
-        if (a.Prevalence == "first_seen") Add(2, "FIRST_SEEN", ref s, codes);
+        if (path.Contains(@"\temp\") || path.Contains(@"\appdata\local\temp")) Add(3, ReasonCode.TempPath, ref s, codes);
+        if (a.TargetPath is not null && !a.FileExists) Add(1, ReasonCode.FileMissing, ref s, codes);
+        if (a.Prevalence == "first_seen") Add(2, ReasonCode.FirstSeen, ref s, codes);
 
-        if (a.Category == "Winlogon" && a.SignatureStatus == "altered") Add(5, "WINLOGON_SHELL_ALTERED", ref s, codes);
-        if (a.Category == "ImageHijack") Add(5, "IFEO_DEBUGGER", ref s, codes);
-        if (a.Category == "WmiSubscription") Add(4, "WMI_SUBSCRIPTION", ref s, codes);
-        if (isSecurityState && a.SignatureStatus == "alert") Add(3, "SECURITY_STATE_ALERT", ref s, codes);
+        if (a.Category == "Winlogon" && a.SignatureStatus == "altered") Add(5, ReasonCode.WinlogonAltered, ref s, codes);
+        if (a.Category == "ImageHijack") Add(5, ReasonCode.IfeoDebugger, ref s, codes);
+        if (a.Category == "WmiSubscription") Add(4, ReasonCode.WmiSubscription, ref s, codes);
+        if (isSecurityState && a.SignatureStatus == "alert") Add(3, ReasonCode.SecurityStateAlert, ref s, codes);
 
         // Clamping at zero keeps known-good items from going negative, so a KNOWN_GOOD entry that
         // is also FIRST_SEEN (-10 + 2) still scores 0 with both codes kept.
