@@ -17,10 +17,7 @@ internal static class TrustVerifier
     private const uint WTD_STATEACTION_VERIFY = 1;
     private const uint WTD_STATEACTION_CLOSE = 2;
     private const uint WTD_REVOCATION_CHECK_NONE = 0x00000010;
-    /// <summary>
-    /// 4 * 1024 is 0x1000, the same bit written directly in dwProvFlags.
-    /// </summary>
-    private const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 4 * 1024;
+    private const uint WTD_CACHE_ONLY_URL_RETRIEVAL = 0x00001000;
 
     private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2 =
         new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
@@ -132,7 +129,7 @@ internal static class TrustVerifier
             dwUnionChoice = WTD_CHOICE_FILE,
             pInfoStruct = wfiPtr,
             dwStateAction = WTD_STATEACTION_VERIFY,
-            dwProvFlags = 0x00000010 | 0x00001000   // WTD_REVOCATION_CHECK_NONE | WTD_CACHE_ONLY_URL_RETRIEVAL
+            dwProvFlags = WTD_REVOCATION_CHECK_NONE | WTD_CACHE_ONLY_URL_RETRIEVAL
         };
 
         var wdPtr = Marshal.AllocCoTaskMem(Marshal.SizeOf<WINTRUST_DATA>());
