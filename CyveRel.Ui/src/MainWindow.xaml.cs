@@ -42,11 +42,11 @@ public partial class MainWindow : System.Windows.Window
             var store = App.Services.GetRequiredService<ISignatureStore>();
             await store.InitializeAsync(CancellationToken.None);
             string? lastUpdate = await store.GetMetaAsync("last_update", CancellationToken.None);
-            // The update is skipped inside a 6-hour window. For example, a last update at 03:00
+            // The update is skipped inside the StartupStaleHours window (6 hours by default). For example, a last update at 03:00
             // UTC and a check at 08:00 UTC gives 5 hours, so the method returns. A value parsed
             // without an explicit kind is treated as local time by ToUniversalTime.
             if (DateTime.TryParse(lastUpdate, out var last) &&
-                (DateTime.UtcNow - last.ToUniversalTime()).TotalHours < 6)
+                (DateTime.UtcNow - last.ToUniversalTime()).TotalHours < App.Services.GetRequiredService<UpdateOptions>().StartupStaleHours)
                 return;
 
             SummaryText.Text = "Обновление справочника шпионов…";
@@ -146,7 +146,7 @@ public partial class MainWindow : System.Windows.Window
             DateTime.Now.ToString("yyyy-MM-dd HH:mm"),
             Environment.MachineName,
             RuntimeInformation.OSDescription,
-            "0.1.0");
+            CyveRelVersion.Current);
 
         var exporter = new ReportExporter();
         // FilterIndex is 1-based, so 2 is the JSON entry in Filter.
