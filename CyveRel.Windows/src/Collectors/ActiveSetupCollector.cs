@@ -57,7 +57,7 @@ public sealed class ActiveSetupCollector : IArtifactCollector
                 var name = string.IsNullOrEmpty(def) ? componentGuid : def!;
 
                 var location = $@"HKLM\{keyPath}\{componentGuid}";
-                var a = new Artifact
+                yield return new Artifact
                 {
                     StableId = StableId.Compute(this.Category, location, componentGuid, stub),
                     Category = this.Category,
@@ -72,7 +72,6 @@ public sealed class ActiveSetupCollector : IArtifactCollector
                     FileExists = exe != null && File.Exists(exe),
                     Scope = "machine",
                 };
-                yield return a;
             }
         }
     }

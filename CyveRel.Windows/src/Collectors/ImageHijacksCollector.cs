@@ -42,7 +42,7 @@ public sealed class ImageHijacksCollector : IArtifactCollector
                 var sig = Authenticode.Verify(target);
                 var loc = $@"HKLM\{Ifeo}\{name}";
 
-                var a = new Artifact
+                yield return new Artifact
                 {
                     StableId = StableId.Compute(Category, loc, name, debugger),
                     Category = Category,
@@ -57,7 +57,6 @@ public sealed class ImageHijacksCollector : IArtifactCollector
                     FileExists = target is not null && System.IO.File.Exists(target),
                     Scope = "machine",
                 };
-                yield return a;
             }
         }
 
@@ -76,7 +75,7 @@ public sealed class ImageHijacksCollector : IArtifactCollector
             var sig = Authenticode.Verify(target);
             var loc = $@"HKLM\{SilentExit}\{name}";
 
-            var a = new Artifact
+            yield return new Artifact
             {
                 StableId = StableId.Compute(Category, loc, name, mon),
                 Category = Category,
@@ -91,7 +90,6 @@ public sealed class ImageHijacksCollector : IArtifactCollector
                 FileExists = target is not null && System.IO.File.Exists(target),
                 Scope = "machine",
             };
-            yield return a;
         }
     }
 }

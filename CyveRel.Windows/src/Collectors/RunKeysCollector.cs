@@ -50,7 +50,7 @@ public sealed class RunKeysCollector : IArtifactCollector
                 // The executable may be null here, so the signature check, hash and existence test
                 // all take a possibly null path.
                 var sig = Authenticode.Verify(exe);
-                var artifact = new Artifact
+                yield return new Artifact
                 {
                     StableId = StableId.Compute(Category, loc, valueName, exe),
                     Category = Category,
@@ -68,8 +68,6 @@ public sealed class RunKeysCollector : IArtifactCollector
                     Enabled = true,
                     Scope = scope,
                 };
-
-                yield return artifact;
             }
         }
 
@@ -97,7 +95,7 @@ public sealed class RunKeysCollector : IArtifactCollector
                 var exe = target ?? file;
 
                 var sig = Authenticode.Verify(exe);
-                var artifact = new Artifact
+                yield return new Artifact
                 {
                     StableId = StableId.Compute("StartupFolder", dir, Path.GetFileName(file), exe),
                     Category = "StartupFolder",
@@ -112,8 +110,6 @@ public sealed class RunKeysCollector : IArtifactCollector
                     FileExists = File.Exists(exe),
                     Scope = scope,
                 };
-
-                yield return artifact;
             }
         }
     }

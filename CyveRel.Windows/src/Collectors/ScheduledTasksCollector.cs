@@ -62,7 +62,7 @@ public sealed class ScheduledTasksCollector : IArtifactCollector
                 .Equals("true", StringComparison.OrdinalIgnoreCase);
 
             var sig = Authenticode.Verify(exe);
-            var artifact = new Artifact
+            yield return new Artifact
             {
                 StableId = StableId.Compute(Category, tasksPath, relPath, exe),
                 Category = Category,
@@ -78,8 +78,6 @@ public sealed class ScheduledTasksCollector : IArtifactCollector
                 Enabled = enabled,
                 Scope = "machine",
             };
-
-            yield return artifact;
         }
     }
 }

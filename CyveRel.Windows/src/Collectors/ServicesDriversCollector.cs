@@ -63,7 +63,7 @@ public sealed class ServicesDriversCollector : IArtifactCollector
             var category = isDriver ? "Driver" : "Service";
             var location = @"HKLM\SYSTEM\CurrentControlSet\Services\" + name;
 
-            var artifact = new Artifact
+            yield return new Artifact
             {
                 StableId = StableId.Compute(category, location, name, resolved),
                 Category = category,
@@ -79,8 +79,6 @@ public sealed class ServicesDriversCollector : IArtifactCollector
                 Enabled = true,                 // Start < 4 means not disabled
                 Scope = "machine",
             };
-
-            yield return artifact;
         }
     }
 
