@@ -63,11 +63,11 @@ public sealed class ReportExporter
         // artifacts without a finding count as score 0.
         var ranked = s.Artifacts
             .Select(a => (a, f: findings.GetValueOrDefault(a.StableId)))
-            .OrderByDescending(x => x.Item2?.Score ?? 0)
+            .OrderByDescending(x => x.f?.Score ?? 0)
             .ToList();
         // Findings with any risk other than Red or Yellow, and artifacts with no finding, are left
         // out, which is why Row can take f with the null-forgiving operator.
-        var suspicious = ranked.Where(x => x.Item2 is { Risk: RiskLevel.Red or RiskLevel.Yellow }).ToList();
+        var suspicious = ranked.Where(x => x.f is { Risk: RiskLevel.Red or RiskLevel.Yellow }).ToList();
 
         var sb = new System.Text.StringBuilder();
         // All styles are inline in the page so the single file renders and prints the same way

@@ -1,5 +1,3 @@
-using CyveRel.Core;
-
 namespace CyveRel.Core;
 
 /// <summary>The deterministic verdict: score + reason. No ML, no allowlist gate, no network.</summary>

@@ -1,5 +1,3 @@
-using CyveRel.Core;
-
 namespace CyveRel.Core;
 
 /// <summary>

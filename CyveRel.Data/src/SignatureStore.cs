@@ -286,10 +286,9 @@ public sealed class SignatureStore : ISignatureStore
             try
             {
                 cmd.CommandText = "SELECT COUNT(*) FROM signatures;";
-                object obj = await cmd.ExecuteScalarAsync(ct);
                 // COUNT(*) comes back as a 64-bit integer, so it is converted to int for the
                 // return value.
-                return Convert.ToInt32(obj);
+                return Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
             }
             finally
             {
@@ -321,8 +320,7 @@ public sealed class SignatureStore : ISignatureStore
                 // ExecuteScalar returns null when the key is absent. A key stored with a NULL
                 // value returns DBNull instead, which is not null here, so it converts to a string
                 // rather than to null.
-                object obj = await cmd.ExecuteScalarAsync(ct);
-                return (obj == null) ? null : obj.ToString();
+                return (await cmd.ExecuteScalarAsync(ct))?.ToString();
             }
             finally
             {

@@ -295,11 +295,11 @@ public partial class MainWindow : System.Windows.Window
         // other than these four names yields null.
         int bs = location.IndexOf('\\');
         if (bs < 0) return null;
-        string root = location[..bs] switch
+        string? root = location[..bs] switch
         {
             "LocalMachine" or "HKLM" => "HKEY_LOCAL_MACHINE",
             "CurrentUser" or "HKCU" => "HKEY_CURRENT_USER",
-            _ => null!,
+            _ => null,
         };
         return root is null ? null : @"Computer\" + root + @"\" + location[(bs + 1)..];
     }
