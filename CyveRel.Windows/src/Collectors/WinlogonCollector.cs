@@ -17,7 +17,7 @@ namespace CyveRel.Windows.Collectors;
 [SupportedOSPlatform("windows")]
 public sealed class WinlogonCollector : IArtifactCollector
 {
-    private const string Path = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
+    private const string KeyPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
     public string Category => "Winlogon";
 
     public async IAsyncEnumerable<Artifact> CollectAsync([EnumeratorCancellation] CancellationToken ct)
@@ -25,12 +25,11 @@ public sealed class WinlogonCollector : IArtifactCollector
         // Registry64 reads the 64-bit view even from a 32-bit process, which would otherwise be
         // redirected to WOW6432Node.
         using var hive = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-        using var key = hive.OpenSubKey(Path);
+        using var key = hive.OpenSubKey(KeyPath);
 
         if (key is null) yield break;
 
-        // Keep this in step with Path, since it feeds the reported location and StableId.
-        const string location = @"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
+        const string location = @"HKLM\" + KeyPath;
 
         (string name, string? expected)[] values =
         [
